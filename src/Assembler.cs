@@ -998,13 +998,13 @@ namespace GameBoy_Assembler_Plus
                                             // Only the first matching label is used, because of
                                             // the break that follows.
                                             offset = 0;
-                                            if (l.Offset < thisOffset)
+                                            if (l.Offset <= thisOffset)
                                             {
                                                 // The displacement is the label's offset minus the
                                                 // address after this two-byte instruction
                                                 // (thisOffset + 2), cut to a byte. StartOffset
                                                 // cancels out, so the sum equals l.Offset. A label
-                                                // behind this line must give a byte of 128 or more,
+                                                // at or behind this line must give a byte of 128 or more,
                                                 // which is a negative two's-complement value. For
                                                 // example, with thisOffset 0x100 and the label at
                                                 // 0xF0, 0xF0 - 0x102 = -18, which is 0xEE. A smaller
@@ -1065,7 +1065,7 @@ namespace GameBoy_Assembler_Plus
                                         if (l.Label == stoken)
                                         {
                                             offset = 0;
-                                            if (l.Offset < thisOffset)
+                                            if (l.Offset <= thisOffset)
                                             {
                                                 // Same backward rule as the unconditional form: the
                                                 // byte must read as a negative displacement,
@@ -1079,7 +1079,7 @@ namespace GameBoy_Assembler_Plus
                                             else
                                             {
                                                 // Same forward rule: the displacement byte must be
-                                                // 0..127 for a label at or after this line.
+                                                // 0..127 for a label after this line.
                                                 if ((byte)(l.StartOffset + (l.Offset - l.StartOffset) - (thisOffset + 2)) > 127)
                                                 {
                                                     return ERR_OUTOFSCOPE;
