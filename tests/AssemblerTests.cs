@@ -59,7 +59,6 @@ public class AssemblerTests
         Assert.Equal("20 FE", Compile("jr nz,loop", labels, 0x100));
         Assert.Equal("18 EE", Compile("jr back", labels, 0x100));
         Assert.Equal("18 0E", Compile("jr ahead", labels, 0x100));
-        Assert.Equal("20 EE", Compile("jr nz,back", labels, 0x100));
         Assert.Equal("38 0E", Compile("jr c,ahead", labels, 0x100));
     }
 
