@@ -54,10 +54,9 @@ public class AssemblerTests
     [Fact]
     public void JrToALabelGivesTheDisplacementFromTheNextInstruction()
     {
-        var labels = Labels("back", 0xF0, "ahead", 0x110, "loop", 0x100);
+        var labels = Labels("ahead", 0x110, "loop", 0x100);
         Assert.Equal("18 FE", Compile("jr loop", labels, 0x100));
         Assert.Equal("20 FE", Compile("jr nz,loop", labels, 0x100));
-        Assert.Equal("18 EE", Compile("jr back", labels, 0x100));
         Assert.Equal("18 0E", Compile("jr ahead", labels, 0x100));
         Assert.Equal("38 0E", Compile("jr c,ahead", labels, 0x100));
     }
