@@ -842,7 +842,7 @@ namespace GameBoy_Assembler_Plus
                                 case "(hl)": WriteOpcode(ref g, 0xCB, 0x2E); break;
                             }
                             break;
-                        case "slr":
+                        case "srl":
                             switch (tokens[1])
                             {
                                 case "a": WriteOpcode(ref g, 0xCB, 0x3F); break;

@@ -29,6 +29,7 @@ public class AssemblerTests
     [InlineData("cp a,10", "FE 10")]
     [InlineData("bit 3,b", "CB 58")]
     [InlineData("ret nz", "C0")]
+    [InlineData("srl b", "CB 38")]
     [InlineData("raw 01 02 03", "01 02 03")]
     public void AssemblesALineIntoItsBytes(string line, string bytes)
     {
