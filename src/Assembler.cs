@@ -29,8 +29,8 @@ namespace GameBoy_Assembler_Plus
         public byte[] CompileLine(string s, List<CodeLabel> labels, int thisOffset)
         {
             // Three bytes hold the longest instruction this method emits: an opcode plus a 16-bit
-            // operand.
-            GBFile g = new GBFile(new byte[3]);
+            // operand. A raw line writes at most one byte per token after the first.
+            GBFile g = new GBFile(new byte[Math.Max(3, s.Split(splits).Length)]);
 
             // The line is lowercased once here, and every mnemonic and register comparison below
             // relies on that.
@@ -1226,7 +1226,7 @@ namespace GameBoy_Assembler_Plus
                 else
                 {
                     // The result is trimmed to the bytes actually written, so its length is the
-                    // instruction size: 1 to 3 bytes.
+                    // instruction size: 1 to 3 bytes, or one per byte of a raw line.
                     byte[] buffer = new byte[g.BufferLocation];
                     Array.Copy(g.Buffer, buffer, g.BufferLocation);
                     return buffer;

@@ -30,7 +30,7 @@ public class AssemblerTests
     [InlineData("bit 3,b", "CB 58")]
     [InlineData("ret nz", "C0")]
     [InlineData("srl b", "CB 38")]
-    [InlineData("raw 01 02 03", "01 02 03")]
+    [InlineData("raw 01 02 03 04", "01 02 03 04")]
     public void AssemblesALineIntoItsBytes(string line, string bytes)
     {
         Assert.Equal(bytes, Compile(line, NoLabels, 0));
@@ -64,7 +64,6 @@ public class AssemblerTests
 
     [Theory]
     [InlineData("push", "A0 FF 53 FF")]                       // syntax: missing operand
-    [InlineData("raw 01 02 03 04", "A0 FF 53 FF")]            // syntax: more than three bytes
     [InlineData("bit 8,b", "A0 FF 53 FF")]                    // syntax: bit number past 7
     [InlineData("mov a,b", "A0 FF 4F FF FF")]                 // opcode: unknown mnemonic
     [InlineData("push sp", "A0 FF 4F FF FF")]                 // opcode: operand fits no case
