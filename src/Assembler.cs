@@ -1002,15 +1002,14 @@ namespace GameBoy_Assembler_Plus
                                             {
                                                 // The displacement is the label's offset minus the
                                                 // address after this two-byte instruction
-                                                // (thisOffset + 2), cut to a byte. StartOffset
-                                                // cancels out, so the sum equals l.Offset. A label
-                                                // at or behind this line must give a byte of 128 or more,
-                                                // which is a negative two's-complement value. For
-                                                // example, with thisOffset 0x100 and the label at
-                                                // 0xF0, 0xF0 - 0x102 = -18, which is 0xEE. A smaller
-                                                // byte means the distance wrapped past -128, and the
-                                                // line is rejected.
-                                                if ((byte)(l.StartOffset + (l.Offset - l.StartOffset) - (thisOffset + 2)) < 128)
+                                                // (thisOffset + 2). StartOffset cancels out, so the
+                                                // sum equals l.Offset. A label at or behind this line
+                                                // must be at most 128 bytes back, and the byte
+                                                // written is the two's complement. For example, with
+                                                // thisOffset 0x100 and the label at 0xF0,
+                                                // 0xF0 - 0x102 = -18, which is 0xEE. A distance
+                                                // below -128 is rejected.
+                                                if (l.StartOffset + (l.Offset - l.StartOffset) - (thisOffset + 2) < -128)
                                                 {
                                                     return ERR_OUTOFSCOPE;
                                                 }
@@ -1018,11 +1017,12 @@ namespace GameBoy_Assembler_Plus
                                             }
                                             else
                                             {
-                                                // A label ahead of this line must give 0..127. For
-                                                // example, with thisOffset 0x100 and the label at
+                                                // A label ahead of this line must give 0..127, read
+                                                // unsigned so that a negative distance is too large.
+                                                // For example, with thisOffset 0x100 and the label at
                                                 // 0x110, the displacement is 0x0E. With the label at
                                                 // 0x200, it is 0xFE, which is out of range.
-                                                if ((byte)(l.StartOffset + (l.Offset - l.StartOffset) - (thisOffset + 2)) > 127)
+                                                if ((uint)(l.StartOffset + (l.Offset - l.StartOffset) - (thisOffset + 2)) > 127)
                                                 {
                                                     return ERR_OUTOFSCOPE;
                                                 }
@@ -1068,9 +1068,8 @@ namespace GameBoy_Assembler_Plus
                                             if (l.Offset <= thisOffset)
                                             {
                                                 // Same backward rule as the unconditional form: the
-                                                // byte must read as a negative displacement,
-                                                // 128..255.
-                                                if ((byte)(l.StartOffset + (l.Offset - l.StartOffset) - (thisOffset + 2)) < 128)
+                                                // distance must be -128 or more.
+                                                if (l.StartOffset + (l.Offset - l.StartOffset) - (thisOffset + 2) < -128)
                                                 {
                                                     return ERR_OUTOFSCOPE;
                                                 };
@@ -1080,7 +1079,7 @@ namespace GameBoy_Assembler_Plus
                                             {
                                                 // Same forward rule: the displacement byte must be
                                                 // 0..127 for a label after this line.
-                                                if ((byte)(l.StartOffset + (l.Offset - l.StartOffset) - (thisOffset + 2)) > 127)
+                                                if ((uint)(l.StartOffset + (l.Offset - l.StartOffset) - (thisOffset + 2)) > 127)
                                                 {
                                                     return ERR_OUTOFSCOPE;
                                                 }

@@ -70,9 +70,13 @@ public class AssemblerTests
     [InlineData("jp nowhere", "A0 FF 4C FF FF FF FF")]        // label: not in the list
     [InlineData("jr far", "A0 FF 53 FF FF FF FF FF")]         // out of scope: 128 bytes ahead
     [InlineData("jr nz,behind", "A0 FF 53 FF FF FF FF FF")]   // out of scope: 129 bytes behind
+    [InlineData("jr wayahead", "A0 FF 53 FF FF FF FF FF")]    // out of scope: 382 bytes ahead
+    [InlineData("jr c,wayahead", "A0 FF 53 FF FF FF FF FF")]
+    [InlineData("jr wayback", "A0 FF 53 FF FF FF FF FF")]     // out of scope: 258 bytes behind
+    [InlineData("jr z,wayback", "A0 FF 53 FF FF FF FF FF")]
     public void ErrorsComeBackAsTheirPatterns(string line, string error)
     {
-        var labels = Labels("far", 0x182, "behind", 0x81);
+        var labels = Labels("far", 0x182, "behind", 0x81, "wayahead", 0x280, "wayback", 0);
         Assert.Equal(error, Compile(line, labels, 0x100));
     }
 }
