@@ -29,8 +29,8 @@ namespace GameBoy_Assembler_Plus
         public byte[] CompileLine(string s, List<CodeLabel> labels, int thisOffset)
         {
             // Three bytes hold the longest instruction this method emits: an opcode plus a 16-bit
-            // operand. A raw line writes at most one byte per token after the first.
-            GBFile g = new GBFile(new byte[Math.Max(3, s.Split(splits).Length)]);
+            // operand.
+            GBFile g = new GBFile(new byte[3]);
 
             // The line is lowercased once here, and every mnemonic and register comparison below
             // relies on that.
@@ -1198,7 +1198,8 @@ namespace GameBoy_Assembler_Plus
                         case "raw":
                             // Every hex token becomes one byte, truncated to its low 8 bits.
                             // Tokens that are not hex are skipped silently, and a line with none
-                            // ends as ERR_OPCODE.
+                            // ends as ERR_OPCODE. The buffer gets room for one byte per token.
+                            g = new GBFile(new byte[tokens.Length]);
                             for (i = 1; i < tokens.Length; i++)
                             {
                                 int b = GetByte(tokens[i]);

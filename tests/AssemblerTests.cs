@@ -65,6 +65,7 @@ public class AssemblerTests
     [Theory]
     [InlineData("push", "A0 FF 53 FF")]                       // syntax: missing operand
     [InlineData("bit 8,b", "A0 FF 53 FF")]                    // syntax: bit number past 7
+    [InlineData("call twice ; go there now", "A0 FF 53 FF")]  // syntax: label defined twice
     [InlineData("mov a,b", "A0 FF 4F FF FF")]                 // opcode: unknown mnemonic
     [InlineData("push sp", "A0 FF 4F FF FF")]                 // opcode: operand fits no case
     [InlineData("jp nowhere", "A0 FF 4C FF FF FF FF")]        // label: not in the list
@@ -76,7 +77,7 @@ public class AssemblerTests
     [InlineData("jr z,wayback", "A0 FF 53 FF FF FF FF FF")]
     public void ErrorsComeBackAsTheirPatterns(string line, string error)
     {
-        var labels = Labels("far", 0x182, "behind", 0x81, "wayahead", 0x280, "wayback", 0);
+        var labels = Labels("far", 0x182, "behind", 0x81, "wayahead", 0x280, "wayback", 0, "twice", 0, "twice", 1);
         Assert.Equal(error, Compile(line, labels, 0x100));
     }
 }
